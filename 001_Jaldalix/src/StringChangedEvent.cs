@@ -1,6 +1,8 @@
 using System;
 namespace Jaldalix
 {
+	public delegate void StringChangedHandler(object sender, StringChangedEvent args);
+
 	/// <summary>
 	/// Carries the log text passed to LogInfoChanged subscribers.
 	/// </summary>

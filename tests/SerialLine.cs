@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    [CollectionDefinition("Serial line")]
+    public class SerialLineCollection : ICollectionFixture<SerialLine> { }
+
+    /// <summary>
+    /// Makes a temporary working folder for the whole run with three pty pairs from socat:
+    /// COM1 to the Modbus device stand-in (slave 1), COM2 to the echoing controller stand-in and
+    /// COM3 to nobody; each pair's other end is NAME.device.
+    /// </summary>
+    public class SerialLine : IDisposable
+    {
+        private readonly List<Process> _processes = new List<Process>();
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "jaldalix-" + Guid.NewGuid());
+
+        public SerialLine()
+        {
+            Directory.CreateDirectory(_folder);
+            Environment.CurrentDirectory = _folder;
+            foreach (string name in new[] { "COM1", "COM2", "COM3" })
+            {
+                Start("socat", "pty,raw,echo=0,link=" + name + " pty,raw,echo=0,link=" + name + ".device");
+                while (!File.Exists(name + ".device"))
+                {
+                    Thread.Sleep(20);
+                }
+            }
+            string stubs = typeof(Stubs.Device).Assembly.Location;
+            Start("mono", stubs + " device COM1.device 1");
+            Start("mono", stubs + " echo COM2.device");
+            // The stand-ins are up when mono has opened their ports.
+            Thread.Sleep(1500);
+        }
+
+        private void Start(string program, string arguments)
+        {
+            _processes.Add(Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = _folder }));
+        }
+
+        public void Dispose()
+        {
+            foreach (Process process in _processes)
+            {
+                process.Kill();
+            }
+            Environment.CurrentDirectory = Path.GetTempPath();
+            Directory.Delete(_folder, true);
+        }
+    }
+}
