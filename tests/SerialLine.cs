@@ -48,7 +48,10 @@ namespace Tests
         {
             foreach (Process process in _processes)
             {
-                process.Kill();
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                }
             }
             Environment.CurrentDirectory = Path.GetTempPath();
             Directory.Delete(_folder, true);

@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading;
+using DalveRio;
+using Stubs;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Serial line")]
+    public class CommandTests
+    {
+        private readonly List<string> _log = new List<string>();
+
+        private T Logged<T>(T control) where T : SerialPortControl
+        {
+            control.LogInfoChanged += (sender, args) => { lock (_log) _log.Add(args.InfoString); };
+            return control;
+        }
+
+        private static void Wait(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++)
+            {
+                Thread.Sleep(50);
+            }
+        }
+
+        [Fact]
+        public void FindComPointsAtADetectedPort()
+        {
+            List<string> names = SerialPort.GetPortNames()
+                .Select(name => name.Any(c => !char.IsNumber(c) && "COM".IndexOf(c) < 0) ? name.Substring(0, name.Length - 1) : name).ToList();
+            SerialPortControl control = new SerialPortControl();
+            string raised = null;
+            control.NoPort += (sender, args) => raised = "NoPort";
+            control.AnotherPortIsAvalible += (sender, args) => raised = "AnotherPortIsAvalible";
+            control.PortIsAvailable += (sender, args) => raised = "PortIsAvailable";
+
+            Assert.Equal(names, control.FindCom("COM99"));
+            if (names.Count == 0)
+            {
+                Assert.Equal("NoPort", raised);
+                return;
+            }
+            Assert.Equal("AnotherPortIsAvalible", raised);
+            Assert.Equal(names[0], control.PortName);
+            control.FindCom(names.Last());
+            Assert.Equal("PortIsAvailable", raised);
+            Assert.Equal(names.Last(), control.PortName);
+        }
+
+        [Fact]
+        public void OpenAndCloseAreLogged()
+        {
+            SerialPortControl control = Logged(new SerialPortControl("COM3", 57600));
+            Assert.True(control.OpenCom());
+            Assert.True(control.CloseCom());
+            control.PortName = "COM9";
+            Assert.False(control.OpenCom());
+            Assert.Equal(new[] { "Port COM3 is opened.", "Port COM3 is closed.", "Error. Unable to open the port COM9." }, _log);
+        }
+
+        [Fact]
+        public void SendWaitsForEachEcho()
+        {
+            CommandSenderSerialPortControl control = new CommandSenderSerialPortControl("COM2", 57600);
+            List<int> progress = new List<int>();
+            string terminal = "";
+            control.PercentageChanged += (sender, args) => progress.Add(args.InfoInt);
+            control.TerminalInfoChanged += (sender, args) => terminal += args.InfoString;
+            Assert.True(control.OpenCom());
+            DataReceivedPump.Start(control.SerialPort);
+
+            control.SendCommand("AB>CD>");
+            Wait(() => progress.Count == 2);
+            control.CloseCom();
+            Assert.Equal(new[] { 50, 100 }, progress);
+            Assert.Equal("\n  -----------\nAB>CD>", terminal);
+        }
+
+        [Fact]
+        public void ErrorReplyRaisesCommandFailedAndSendsReset()
+        {
+            CommandSenderSerialPortControl control = Logged(new CommandSenderSerialPortControl("COM3", 57600));
+            bool failed = false;
+            control.CommandFailed += (sender, args) => failed = true;
+            string received = "";
+            using (SerialPort controller = new SerialPort("COM3.device") { ReadTimeout = 3000 })
+            {
+                controller.Open();
+                controller.DiscardInBuffer();
+                control.OpenCom();
+                DataReceivedPump.Start(control.SerialPort);
+
+                control.SendCommand("AB>CD>");
+                while (!received.EndsWith("FN>"))
+                {
+                    string got = ((char)controller.ReadChar()).ToString();
+                    received += got;
+                    controller.Write(received == "AB>" ? "e6" : got);
+                }
+            }
+            control.CloseCom();
+            Assert.Equal("AB>FN>", received);
+            Assert.True(failed);
+            Assert.Contains("Ошибка интерпретации команды.", _log);
+        }
+
+        [Fact]
+        public void NoEchoTimesOutAndAbortWithoutSendSaysSo()
+        {
+            CommandSenderSerialPortControl control = Logged(new CommandSenderSerialPortControl("COM3", 57600));
+            control.Timeout = 200;
+            control.AbortSend();
+            control.OpenCom();
+            DataReceivedPump.Start(control.SerialPort);
+
+            control.SendCommand("AB>");
+            Wait(() => _log.Count == 4);
+            control.CloseCom();
+            Assert.Equal(new[] { "Передача не ведется.", "Port COM3 is opened.", "Прерывание передачи.", "Время ожидания истекло. Отмена передачи.", "Port COM3 is closed." }, _log);
+        }
+    }
+}
