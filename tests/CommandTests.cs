@@ -87,22 +87,12 @@ namespace Tests
             CommandSenderSerialPortControl control = Logged(new CommandSenderSerialPortControl("COM3", 57600));
             bool failed = false;
             control.CommandFailed += (sender, args) => failed = true;
-            string received = "";
-            using (SerialPort controller = new SerialPort("COM3.device") { ReadTimeout = 3000 })
+            string received = SerialLine.PlayController("AB>", () =>
             {
-                controller.Open();
-                controller.DiscardInBuffer();
                 control.OpenCom();
                 DataReceivedPump.Start(control.SerialPort);
-
                 control.SendCommand("AB>CD>");
-                while (!received.EndsWith("FN>"))
-                {
-                    string got = ((char)controller.ReadChar()).ToString();
-                    received += got;
-                    controller.Write(received == "AB>" ? "e6" : got);
-                }
-            }
+            });
             control.CloseCom();
             Assert.Equal("AB>FN>", received);
             Assert.True(failed);

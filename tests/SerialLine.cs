@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Threading;
 using Xunit;
 
@@ -42,6 +43,28 @@ namespace Tests
         private void Start(string program, string arguments)
         {
             _processes.Add(Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = _folder }));
+        }
+
+        /// <summary>
+        /// Plays the controller on COM3: echoes each character, but answers "e6" once the
+        /// characters received read failAfter, until the reset command FN> has come.
+        /// </summary>
+        public static string PlayController(string failAfter, Action send)
+        {
+            string received = "";
+            using (SerialPort controller = new SerialPort("COM3.device") { ReadTimeout = 3000 })
+            {
+                controller.Open();
+                controller.DiscardInBuffer();
+                send();
+                while (!received.EndsWith("FN>"))
+                {
+                    string got = ((char)controller.ReadChar()).ToString();
+                    received += got;
+                    controller.Write(received == failAfter ? "e6" : got);
+                }
+            }
+            return received;
         }
 
         public void Dispose()
