@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.IO.Ports;
 using Jaldalix;
 using Xunit;
@@ -68,23 +67,6 @@ namespace Tests
             ((ILog)_driver).LogMessage = "Порт закрыт.";
             ((ILog)_driver).LogMessage = "two";
             Assert.Equal(new[] { "one", "two" }, _log);
-        }
-
-        [Fact]
-        public void SavedOptionsLoadBack()
-        {
-            Options options = new Options { PortName = "COM7", DeviceAddress = 3, AutomaticReading = true, SaveChangesOnExit = true };
-            options.Labels[17] = "Speed";
-            options.Address[17] = 40;
-            options.Types[17] = "Int32";
-            options.ReadValues[17] = -5;
-            options.WriteValues[17] = 70000;
-            options.Save();
-            string saved = File.ReadAllText("Options.xml");
-            Options loaded = new Options().Load();
-            Assert.Equal("Speed", loaded.Labels[17]);
-            loaded.Save();
-            Assert.Equal(saved, File.ReadAllText("Options.xml"));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using Jaldalix;
 using Xunit;
@@ -6,8 +7,25 @@ using Xunit;
 namespace Tests
 {
     [Collection("Serial line")]
-    public class EditorTests
+    public class OptionsAndEditorTests
     {
+        [Fact]
+        public void SavedOptionsLoadBack()
+        {
+            Options options = new Options { PortName = "COM7", DeviceAddress = 3, AutomaticReading = true, SaveChangesOnExit = true };
+            options.Labels[17] = "Speed";
+            options.Address[17] = 40;
+            options.Types[17] = "Int32";
+            options.ReadValues[17] = -5;
+            options.WriteValues[17] = 70000;
+            options.Save();
+            string saved = File.ReadAllText("Options.xml");
+            Options loaded = new Options().Load();
+            Assert.Equal("Speed", loaded.Labels[17]);
+            loaded.Save();
+            Assert.Equal(saved, File.ReadAllText("Options.xml"));
+        }
+
         [Fact]
         public void TextCommandsMarkFindScrollAndInsert()
         {
