@@ -37,9 +37,7 @@ namespace Stubs
                     port.DiscardInBuffer();
                     continue;
                 }
-                byte[] check = (byte[])frame.Clone();
-                ModbusSerialMaster.AppendCrc(check);
-                if (frame[0] != slave || check[frame.Length - 2] != frame[frame.Length - 2] || check[frame.Length - 1] != frame[frame.Length - 1])
+                if (frame[0] != slave || !ModbusSerialMaster.CrcMatches(frame))
                 {
                     continue;
                 }

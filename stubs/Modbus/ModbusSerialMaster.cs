@@ -81,9 +81,7 @@ namespace Modbus.Device
                 length = 5 + head[2];
             }
             byte[] reply = Read(_serialPort, length, head);
-            byte[] check = (byte[])reply.Clone();
-            AppendCrc(check);
-            if (check[length - 2] != reply[length - 2] || check[length - 1] != reply[length - 1])
+            if (!CrcMatches(reply))
             {
                 throw new IOException("Bad Modbus reply: CRC mismatch.");
             }
@@ -114,6 +112,16 @@ namespace Modbus.Device
                 done += serialPort.Read(buffer, done, length - done);
             }
             return buffer;
+        }
+
+        /// <summary>
+        /// Whether the last two bytes hold the Modbus CRC-16 of the rest.
+        /// </summary>
+        internal static bool CrcMatches(byte[] frame)
+        {
+            byte[] check = (byte[])frame.Clone();
+            AppendCrc(check);
+            return check[frame.Length - 2] == frame[frame.Length - 2] && check[frame.Length - 1] == frame[frame.Length - 1];
         }
 
         /// <summary>
