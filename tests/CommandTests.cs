@@ -76,9 +76,14 @@ namespace Tests
 
             control.SendCommand("AB>CD>");
             Wait(() => progress.Count == 2);
-            control.CloseCom();
-            Assert.Equal(new[] { 50, 100 }, progress);
             Assert.Equal("\n  -----------\nAB>CD>", terminal);
+
+            // A send started from the last report of another runs on when that one ends.
+            control.PercentageChanged += (sender, args) => { if (progress.Count == 3) control.SendCommand("GH>"); };
+            control.SendCommand("AB>");
+            Wait(() => progress.Count == 4);
+            control.CloseCom();
+            Assert.Equal(new[] { 50, 100, 100, 100 }, progress);
         }
 
         [Fact]
@@ -86,17 +91,33 @@ namespace Tests
         {
             CommandSenderSerialPortControl control = Logged(new CommandSenderSerialPortControl("COM3", 57600));
             bool failed = false;
+            int reports = 0;
             control.CommandFailed += (sender, args) => failed = true;
-            string received = SerialLine.PlayController("AB>", () =>
+            control.PercentageChanged += (sender, args) => reports++;
+            string received = SerialLine.PlayController("AB>", "e6", "FN>", () =>
             {
                 control.OpenCom();
                 DataReceivedPump.Start(control.SerialPort);
                 control.SendCommand("AB>CD>");
             });
-            control.CloseCom();
             Assert.Equal("AB>FN>", received);
             Assert.True(failed);
             Assert.Contains("Ошибка интерпретации команды.", _log);
+
+            // An error reply to the last command fails the send as well.
+            Wait(() => reports == 2);
+            failed = false;
+            Assert.Equal("AB>CD>FN>", SerialLine.PlayController("AB>CD>", "e6", "FN>", () => control.SendCommand("AB>CD>")));
+            Assert.True(failed);
+
+            // The controller's successful end is no error.
+            Wait(() => reports == 5);
+            failed = false;
+            Assert.Equal("AB>CD>", SerialLine.PlayController("AB>", "end", "CD>", () => control.SendCommand("AB>CD>")));
+            Wait(() => reports == 7);
+            control.CloseCom();
+            Assert.False(failed);
+            Assert.Contains("Программа контроллера успешно завершена.", _log);
         }
 
         [Fact]

@@ -98,7 +98,7 @@ namespace Tests
         {
             RichTextBox editor = Find<RichTextBox>("editor");
             editor.Text = "AB>\nCD>\nEF>";
-            SerialLine.PlayController("AB>\nCD>", () =>
+            SerialLine.PlayController("AB>\nCD>", "e6", "FN>", () =>
             {
                 Find<ComboBox>("commandPortBox").Text = "COM3";
                 Click("commandOpen");

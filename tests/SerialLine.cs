@@ -46,10 +46,10 @@ namespace Tests
         }
 
         /// <summary>
-        /// Plays the controller on COM3: echoes each character, but answers "e6" once the
-        /// characters received read failAfter, until the reset command FN> has come.
+        /// Plays the controller on COM3: echoes each character, but answers reply once the
+        /// characters received read after, until they end with until.
         /// </summary>
-        public static string PlayController(string failAfter, Action send)
+        public static string PlayController(string after, string reply, string until, Action send)
         {
             string received = "";
             using (SerialPort controller = new SerialPort("COM3.device") { ReadTimeout = 3000 })
@@ -57,11 +57,11 @@ namespace Tests
                 controller.Open();
                 controller.DiscardInBuffer();
                 send();
-                while (!received.EndsWith("FN>"))
+                while (!received.EndsWith(until))
                 {
                     string got = ((char)controller.ReadChar()).ToString();
                     received += got;
-                    controller.Write(received == failAfter ? "e6" : got);
+                    controller.Write(received == after ? reply : got);
                 }
             }
             return received;

@@ -59,10 +59,16 @@ namespace Jaldalix
 			// settings file.
 			XmlReader xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
 			// Returns a new instance and leaves this one unchanged; throws if the file is missing
-			// or malformed.
-			Options obj = (Options)formatter.Deserialize(xmlReader);
-			reader.Close();
-			return obj;
+			// or malformed, and closes the file either way.
+			try
+			{
+				Options obj = (Options)formatter.Deserialize(xmlReader);
+				return obj;
+			}
+			finally
+			{
+				reader.Close();
+			}
 		}
 	}
 }

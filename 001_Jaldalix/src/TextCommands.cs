@@ -53,9 +53,9 @@ namespace Jaldalix
 			// more than two characters.
 			SendKeys.SendWait("{END}");
 			if (GetCurrentCursorPositions(richTextBox) > 2) {SendKeys.SendWait("\n");}
-			// Parentheses are special in SendKeys and must be sent escaped as {(}{)}.
-			if (command.Contains("("))
-			{ SendKeys.SendWait(command + "{(}{)}"); }
+			// Parentheses are special in SendKeys and must be sent escaped as {(} and {)}.
+			if (command.Contains("(") || command.Contains(")"))
+			{ SendKeys.SendWait(command.Replace("(", "{(}").Replace(")", "{)}")); }
 			else { SendKeys.SendWait(command); }
 
 		}

@@ -223,9 +223,8 @@ namespace DalveRio
 
             foreach (string code in ((List<string>)codeList))
             {
-                // An error is only acted on before the next command is sent. An error reply to the
-                // last command raises no CommandFailed. Replies to the reset command still pass
-                // through ErrorChecking.
+                // An error is acted on before the next command is sent, and after the last one
+                // below. Replies to the reset command still pass through ErrorChecking.
                 if (Error)
                 {
                     if (CommandFailed != null)
@@ -262,8 +261,18 @@ namespace DalveRio
                 // reaches this line, so the division by zero cannot occur.
                 SentPercentage = allComands * 100 / iterator;
             }
-            // Ends the worker by aborting itself, so nothing after this line runs.
-            _cycle.Abort();
+            // An error reply to the reset command itself is only logged.
+            if (Error && ((List<string>)codeList).LastOrDefault() != ResetCommand)
+            {
+                if (CommandFailed != null)
+                {
+                    CommandFailed(this, new EventArgs());
+                }
+                SendListOfStringToCom(new List<string> { ResetCommand });
+            }
+            // Ends the worker by aborting itself, so nothing after this line runs. A newer
+            // transfer in _cycle is left running.
+            Thread.CurrentThread.Abort();
         }
 
 
@@ -291,9 +300,9 @@ namespace DalveRio
         }
 
         /// <summary>
-        /// Any reply containing a lowercase 'e' returns true, including one containing "end". The
-        /// branches below only choose the log text. A chunk split mid-code, such as "e" then "6",
-        /// is checked piece by piece.
+        /// Any reply containing a lowercase 'e' returns true, except one containing "end", the
+        /// program's successful end. The other branches only choose the log text. A chunk split
+        /// mid-code, such as "e" then "6", is checked piece by piece.
         /// </summary>
         private bool ErrorChecking(string readExisting)
         {
@@ -306,6 +315,7 @@ namespace DalveRio
                 else if (readExisting.Contains("end"))
                 {
                     LogMessage = "Программа контроллера успешно завершена.";
+                    return false;
                 }
                 else if (readExisting.Contains("e3"))
                 {
