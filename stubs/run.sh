@@ -4,7 +4,7 @@
 # The stand-ins stop when the window closes. Build first: dotnet build
 set -eu
 root=$(cd "$(dirname "$0")/.." && pwd)
-bin=$root/001_Jaldalix/bin/Debug/net48
+bin=$root/Jaldalix/bin/Debug/net48
 line=$root/stubs/ptyline.so
 [ -e "$line" ] || gcc -shared -fPIC -o "$line" "$root/stubs/ptyline.c" -ldl
 mkdir -p "$root/run"
