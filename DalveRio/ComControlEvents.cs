@@ -151,20 +151,20 @@ namespace DalveRio
             List<string> avalibleComPortsNames = new List<string>();
             string[] comPortsNames = SerialPort.GetPortNames();
 
-            foreach (string i in comPortsNames)
+            foreach (string name in comPortsNames)
             {
                 // A name with any character other than a digit or the letters C, O and M loses
                 // exactly one trailing character. For example, "COM3x" becomes "COM3". Only the
                 // last character is dropped, however many odd characters there are.
                 bool hasNonDigit = false;
-                foreach (char y in i)
+                foreach (char ch in name)
                 {
-                    if (!Char.IsNumber(y) && y != 'C' && y != 'O' && y != 'M')
+                    if (!Char.IsNumber(ch) && ch != 'C' && ch != 'O' && ch != 'M')
                     {
                         hasNonDigit = true;
                     }
                 }
-                avalibleComPortsNames.Add(hasNonDigit ? i.Substring(0, i.Length - 1) : i);
+                avalibleComPortsNames.Add(hasNonDigit ? name.Substring(0, name.Length - 1) : name);
 
                 // The public list is rebuilt on every pass. When no ports are found it is never
                 // assigned and keeps its previous contents.

@@ -213,8 +213,8 @@ namespace DalveRio
         private void SendListOfStringToCom(object codeList)
         {
             if (codeList == null) { codeList = ""; AbortSend();}
-            int allComands = 0;
-            int iterator = (codeList as List<string>).Count;
+            int sentCommands = 0;
+            int commandCount = (codeList as List<string>).Count;
             ErrorClear();
             TerminalMessage = "\n  -----------\n";
             // Clears a stale signal from earlier traffic, so the first WaitOne waits for a real
@@ -256,10 +256,10 @@ namespace DalveRio
 
 
                 comDataReceived.Reset();
-                allComands++;
+                sentCommands++;
                 // Integer percentage. With 3 commands it reports 33, 66, 100. An empty list never
                 // reaches this line, so the division by zero cannot occur.
-                SentPercentage = allComands * 100 / iterator;
+                SentPercentage = sentCommands * 100 / commandCount;
             }
             // An error reply to the reset command itself is only logged.
             if (Error && ((List<string>)codeList).LastOrDefault() != ResetCommand)

@@ -59,10 +59,10 @@ namespace Jaldalix
 		{
 			// Round-trips a value through the signed two-register encoding and logs the result,
 			// e.g. -2 becomes 0xFFFF,0xFFFE and back to -2.
-			var r = Int32ToTwoRegister((int)value);
-			var m = TwoRegisterToInt32(r);
+			var registers = Int32ToTwoRegister((int)value);
+			var roundTrip = TwoRegisterToInt32(registers);
 
-			LogMessage = m.ToString();
+			LogMessage = roundTrip.ToString();
 		}
 
 		/// <summary>
@@ -149,12 +149,12 @@ namespace Jaldalix
 
 		public byte ReadByteValueFromHoldingRegisters(byte slaveAddress, ushort registerAddress)
 		{
-			ushort[] readbale = new ushort[1];
+			ushort[] registers = new ushort[1];
 			try
 			{
 				// If the read fails the zeroed buffer is kept, so a failed read returns 0 rather
 				// than throwing.
-				readbale = _modbusSerialMaster.ReadHoldingRegisters(slaveAddress, registerAddress, 1);
+				registers = _modbusSerialMaster.ReadHoldingRegisters(slaveAddress, registerAddress, 1);
 				LogMessage = "Read byte value from single register - OK.";
 			}
 			catch (Exception e)
@@ -162,15 +162,15 @@ namespace Jaldalix
 				LogMessage = e.Message;
 			}
 
-			return (byte)readbale[0];
+			return (byte)registers[0];
 		}
 
 		public ushort ReadUInt16ValueFromHoldingRegisters(byte slaveAddress, ushort registerAddress)
 		{
-			ushort[] readbale = new ushort[1];
+			ushort[] registers = new ushort[1];
 			try
 			{
-				readbale = _modbusSerialMaster.ReadHoldingRegisters(slaveAddress, registerAddress, 1);
+				registers = _modbusSerialMaster.ReadHoldingRegisters(slaveAddress, registerAddress, 1);
 				LogMessage = "Read 16-bit unsigned value from single register - OK.";
 			}
 			catch (Exception e)
@@ -178,31 +178,31 @@ namespace Jaldalix
 				LogMessage = e.Message;
 			}
 
-			return readbale[0];
+			return registers[0];
 		}
 
 		public UInt32 ReadUInt32ValueFromHoldingRegisters(byte slaveAddress, ushort registerAddress)
 		{
-			ushort[] readbale = new ushort[2];
+			ushort[] registers = new ushort[2];
 			try
 			{
 				// A failed read leaves both words zero and the method returns 0.
-				readbale = _modbusSerialMaster.ReadHoldingRegisters(slaveAddress, registerAddress, 2);
+				registers = _modbusSerialMaster.ReadHoldingRegisters(slaveAddress, registerAddress, 2);
 				LogMessage = "Read 32-bit unsigned value from two registers - OK.";
 			}
 			catch (Exception e)
 			{
 				LogMessage = e.Message;
 			}
-			return TwoRegisterToUInt32(readbale);
+			return TwoRegisterToUInt32(registers);
 		}
 
 		public Int32 ReadInt32ValueFromHoldingRegisters(byte slaveAddress, ushort registerAddress)
 		{
-			ushort[] readbale = new ushort[2];
+			ushort[] registers = new ushort[2];
 			try
 			{
-				readbale = _modbusSerialMaster.ReadHoldingRegisters(slaveAddress, registerAddress, 2);
+				registers = _modbusSerialMaster.ReadHoldingRegisters(slaveAddress, registerAddress, 2);
 				LogMessage = "Read 32-bit signed value from two registers - OK.";
 			}
 			catch (Exception e)
@@ -210,7 +210,7 @@ namespace Jaldalix
 				LogMessage = e.Message;
 			}
 
-			return TwoRegisterToInt32(readbale);
+			return TwoRegisterToInt32(registers);
 		}
 
 		UInt32 TwoRegisterToUInt32(ushort[] registers)
