@@ -109,16 +109,15 @@ namespace DalveRio
         }
 
         /// <summary>
-        /// A timeout of -1 is SerialPort.InfiniteTimeout, so reads and writes block until they
-        /// complete.
+        /// With SerialPort.InfiniteTimeout, reads and writes block until they complete.
         /// </summary>
         public SerialPortControl(string portName, int baundRate)
         {
             PortName = portName;
             BaudRate = baundRate;
             
-            ReadTimeout = -1;
-            WriteTimeout = -1;
+            ReadTimeout = SerialPort.InfiniteTimeout;
+            WriteTimeout = SerialPort.InfiniteTimeout;
 
             // The list starts with the configured port, so AvailablePortsNames is never empty
             // before FindCom finds at least one port.

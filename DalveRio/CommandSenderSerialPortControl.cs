@@ -145,9 +145,7 @@ namespace DalveRio
         /// </summary>
         public void SendCommand(string codeInString)
         {
-            string[] codeArray = codeInString.Split(new char[] {Separator}, StringSplitOptions.RemoveEmptyEntries);
-            List<string> list = new List<string>();
-            list.AddRange(codeArray);
+            List<string> list = new List<string>(codeInString.Split(new char[] {Separator}, StringSplitOptions.RemoveEmptyEntries));
 
             for (int i = 0; i < list.Count; i++)
             {
@@ -159,9 +157,7 @@ namespace DalveRio
 
         public void SendCommand(string[] codeArray)
         {
-            List<string> list = new List<string>();
-            list.AddRange(codeArray);
-            SendCommand(list);
+            SendCommand(new List<string>(codeArray));
         }
 
         /// <summary>
@@ -231,11 +227,9 @@ namespace DalveRio
                     {
                         CommandFailed(this, new EventArgs());
                     }
-                    List<string> list = new List<string>();
-                    list.Add(ResetCommand);
                     // The reset command is sent on this same thread. The nested call clears the
                     // error first, so the reset itself is not blocked.
-                    SendListOfStringToCom(list);
+                    SendListOfStringToCom(new List<string> { ResetCommand });
                     break;
                 }
                 var codeChars = code.ToCharArray();

@@ -216,8 +216,7 @@ namespace Jaldalix
 		UInt32 TwoRegisterToUInt32(ushort[] registers)
 		{
 			// The first register is the high word: 0x0001,0x0002 gives 0x00010002 = 65538.
-			var result = Convert.ToUInt32(registers[0] * 0x10000u + registers[1]);
-			return result;
+			return registers[0] * 0x10000u + registers[1];
 		}
 
 		ushort[] UInt32ToTwoRegister(UInt32 value)
@@ -225,7 +224,7 @@ namespace Jaldalix
 			ushort[] registers = new ushort[2];
 			// Both branches give the same high-word-first layout; values up to 0xFFFF just get a
 			// zero high word, e.g. 70000 gives 1,4464.
-			if (value > 0xFFFF)
+			if (value > ushort.MaxValue)
 			{
 				registers[0] = (ushort)(value / 0x10000);
 				registers[1] = (ushort)(value % 0x10000);
@@ -244,9 +243,8 @@ namespace Jaldalix
 			var value = TwoRegisterToUInt32(registers);
 			// Reinterprets the unsigned bits as signed via a binary string: 0xFFFFFFFE gives -2,
 			// and values below 0x80000000 stay unchanged.
-			var binValue = Convert.ToString((long)value, 2);
-			var signedValue = Convert.ToInt32(binValue, 2);
-			return signedValue;
+			var binValue = Convert.ToString(value, 2);
+			return Convert.ToInt32(binValue, 2);
 		}
 
 		ushort[] Int32ToTwoRegister(Int32 signedValue)
@@ -255,8 +253,7 @@ namespace Jaldalix
 			// 0xFFFFFFFF and is split into 0xFFFF,0xFFFF.
 			var binValue = Convert.ToString(signedValue, 2);
 			var value = Convert.ToUInt32(binValue, 2);
-			var registers = UInt32ToTwoRegister(value);
-			return registers;
+			return UInt32ToTwoRegister(value);
 		}
 
 		public enum ValueTypes

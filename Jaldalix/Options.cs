@@ -62,8 +62,7 @@ namespace Jaldalix
 			// or malformed, and closes the file either way.
 			try
 			{
-				Options obj = (Options)formatter.Deserialize(xmlReader);
-				return obj;
+				return (Options)formatter.Deserialize(xmlReader);
 			}
 			finally
 			{

@@ -35,14 +35,12 @@ namespace Jaldalix
 		public static int GetCurrentCursorPositions(RichTextBox richTextBox)
 		{
 			// Column of the caret within its line, counted from 0.
-			int currentLinePosition = (richTextBox.SelectionStart - richTextBox.GetFirstCharIndexOfCurrentLine()); //# by default it starts 0
-			return currentLinePosition;
+			return richTextBox.SelectionStart - richTextBox.GetFirstCharIndexOfCurrentLine(); //# by default it starts 0
 		}
 
 		public static int GetCurrentLine(RichTextBox richTextBox)
 		{
-			int currentLine = richTextBox.GetLineFromCharIndex(richTextBox.SelectionStart);
-			return currentLine;
+			return richTextBox.GetLineFromCharIndex(richTextBox.SelectionStart);
 		}
 
 		public static void TextInsert(RichTextBox richTextBox, string command)
